@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using RetailAssistant.ViewModels.Api;
 
 namespace DesktopClient.PendingDrs;
 
