@@ -1,0 +1,95 @@
+-- Stand-in for the store's DRS point-of-sale database: every table OdbcPendingDrsSourceReader reads,
+-- with the columns the reader, the mapper and the upload DTOs name, and a few sample rows each.
+-- Dates are relative to the day it is loaded: some rows have no modified date, some are days old,
+-- some are from today. Sales tables exist for registers 1 and 2 only. Loaded afresh by start.sh.
+DROP DATABASE IF EXISTS drs;
+CREATE DATABASE drs;
+USE drs;
+CREATE USER IF NOT EXISTS 'drs'@'127.0.0.1' IDENTIFIED BY 'drs';
+GRANT ALL ON drs.* TO 'drs'@'127.0.0.1';
+
+CREATE TABLE tblTOpenHeaders (TransID INT PRIMARY KEY, Created DATETIME, Modified DATETIME NULL,
+  CreatedBy INT, ModifiedBy INT, ClosedBy INT);
+INSERT INTO tblTOpenHeaders VALUES
+  (1, CURDATE() - INTERVAL 5 DAY + INTERVAL 10 HOUR, NULL, 1, NULL, NULL),
+  (2, CURDATE() - INTERVAL 3 DAY + INTERVAL 11 HOUR, NULL, 2, NULL, NULL),
+  (3, CURDATE() - INTERVAL 3 DAY + INTERVAL 12 HOUR, CURDATE() - INTERVAL 2 DAY + INTERVAL 9 HOUR, 1, 2, 2),
+  (4, CURDATE() + INTERVAL 1 MINUTE, CURDATE() + INTERVAL 2 MINUTE, 2, 2, NULL),
+  (5, CURDATE() + INTERVAL 3 MINUTE, CURDATE() + INTERVAL 4 MINUTE, 3, 3, 3);
+
+CREATE TABLE tblTOpenDetails (TransID INT, LineSequence INT, OriginID INT, Created DATETIME,
+  Modified DATETIME NULL, CreatedBy INT, ModifiedBy INT, PRIMARY KEY (TransID, LineSequence));
+INSERT INTO tblTOpenDetails VALUES
+  (1, 1, 10, CURDATE() - INTERVAL 5 DAY + INTERVAL 10 HOUR, NULL, 1, NULL),
+  (1, 2, 11, CURDATE() - INTERVAL 5 DAY + INTERVAL 10 HOUR, NULL, 1, NULL),
+  (3, 1, 10, CURDATE() - INTERVAL 3 DAY + INTERVAL 12 HOUR, CURDATE() - INTERVAL 2 DAY + INTERVAL 9 HOUR, 1, 2),
+  (4, 1, 12, CURDATE() + INTERVAL 1 MINUTE, CURDATE() + INTERVAL 2 MINUTE, 2, 2),
+  (4, 2, 0, CURDATE() + INTERVAL 1 MINUTE, CURDATE() + INTERVAL 2 MINUTE, 2, 2);
+
+CREATE TABLE tblTOpenModifiers (TransID INT, LineSequence INT, ModifyType VARCHAR(10), Number1 INT);
+INSERT INTO tblTOpenModifiers VALUES
+  (1, 1, 'ITEMATTR', 100), (1, 2, 'ITEMATTR', 101), (3, 1, 'ITEMATTR', 102),
+  (4, 1, 'ITEMATTR', 100), (4, 1, 'DISCOUNT', 101);
+
+CREATE TABLE tblSysAttrCodes (AttrID INT PRIMARY KEY, AttrCode VARCHAR(10), Description VARCHAR(40));
+INSERT INTO tblSysAttrCodes VALUES (100, 'S', 'Small'), (101, 'M', 'Medium'), (102, 'L', 'Large');
+
+CREATE TABLE tblBuyBrands (BrandID INT PRIMARY KEY, Description VARCHAR(40));
+INSERT INTO tblBuyBrands VALUES (10, 'House Brand'), (11, 'Outdoor Line'), (12, 'Kids Line');
+
+CREATE TABLE tblTOpenTenders (TransID INT, LineSequence INT, Created DATETIME, Modified DATETIME NULL,
+  PRIMARY KEY (TransID, LineSequence));
+INSERT INTO tblTOpenTenders VALUES
+  (1, 1, CURDATE() - INTERVAL 5 DAY + INTERVAL 10 HOUR, NULL),
+  (3, 1, CURDATE() - INTERVAL 3 DAY + INTERVAL 12 HOUR, CURDATE() - INTERVAL 2 DAY + INTERVAL 9 HOUR),
+  (4, 1, CURDATE() + INTERVAL 1 MINUTE, CURDATE() + INTERVAL 2 MINUTE);
+
+CREATE TABLE tblTrxSalesHeadReg1 (TrxNo INT PRIMARY KEY, BusDate DATE NULL);
+INSERT INTO tblTrxSalesHeadReg1 VALUES (1, NULL), (2, CURDATE() - INTERVAL 3 DAY), (3, CURDATE());
+CREATE TABLE tblTrxSalesHeadReg2 (TrxNo INT PRIMARY KEY, BusDate DATE NULL);
+INSERT INTO tblTrxSalesHeadReg2 VALUES (1, CURDATE() - INTERVAL 2 DAY), (2, CURDATE());
+
+CREATE TABLE tblTrxSalesDetReg1 (TrxNo INT, Numb INT, BusDate DATE NULL, PRIMARY KEY (TrxNo, Numb));
+INSERT INTO tblTrxSalesDetReg1 VALUES
+  (1, 1, NULL), (2, 1, CURDATE() - INTERVAL 3 DAY), (2, 2, CURDATE() - INTERVAL 3 DAY), (3, 1, CURDATE());
+CREATE TABLE tblTrxSalesDetReg2 (TrxNo INT, Numb INT, BusDate DATE NULL, PRIMARY KEY (TrxNo, Numb));
+INSERT INTO tblTrxSalesDetReg2 VALUES (1, 1, CURDATE() - INTERVAL 2 DAY), (2, 1, CURDATE());
+
+CREATE TABLE tblSecUsers (UserID INT PRIMARY KEY, Created DATETIME, Modified DATETIME NULL);
+INSERT INTO tblSecUsers VALUES
+  (1, CURDATE() - INTERVAL 30 DAY, NULL),
+  (2, CURDATE() - INTERVAL 10 DAY, CURDATE() - INTERVAL 1 DAY + INTERVAL 8 HOUR),
+  (3, CURDATE() + INTERVAL 5 MINUTE, CURDATE() + INTERVAL 5 MINUTE);
+
+CREATE TABLE tblSalePersonHistory (Cashier INT, BusDate DATE, PRIMARY KEY (Cashier, BusDate));
+INSERT INTO tblSalePersonHistory VALUES
+  (1, CURDATE() - INTERVAL 2 DAY), (2, CURDATE() - INTERVAL 2 DAY), (1, CURDATE());
+
+CREATE TABLE tblPmtStoreCredits (Code INT PRIMARY KEY, DATE_ISS DATE NULL, DATE_USED DATE NULL,
+  EXP_DATE DATE, TRX_CODE VARCHAR(10));
+INSERT INTO tblPmtStoreCredits VALUES
+  (1, CURDATE() - INTERVAL 20 DAY, NULL, CURDATE() + INTERVAL 1 YEAR, 'SC1'),
+  (2, CURDATE() - INTERVAL 5 DAY, CURDATE() - INTERVAL 1 DAY, CURDATE() + INTERVAL 1 YEAR, 'SC2'),
+  (3, CURDATE(), NULL, CURDATE() + INTERVAL 1 YEAR, 'SC3'),
+  (4, NULL, NULL, NULL, 'SC4');
+
+CREATE TABLE tblCustomers (CODE CHAR(10) PRIMARY KEY, ENT_DATE DATE NULL, BUY_DATE DATE NULL);
+INSERT INTO tblCustomers VALUES
+  ('100', CURDATE() - INTERVAL 400 DAY, CURDATE() - INTERVAL 3 DAY),
+  ('101', CURDATE(), CURDATE()),
+  ('102', CURDATE() - INTERVAL 30 DAY, CURDATE()),
+  ('103', CURDATE(), NULL),
+  ('104', CURDATE() - INTERVAL 10 DAY, NULL);
+
+CREATE TABLE tblCategories (CatCode VARCHAR(10) PRIMARY KEY);
+INSERT INTO tblCategories VALUES ('C1'), ('C2'), ('C3');
+
+CREATE TABLE tblSubCategories (SubCatCode VARCHAR(10) PRIMARY KEY);
+INSERT INTO tblSubCategories VALUES ('S1'), ('S2');
+
+CREATE TABLE tblInvAdjustments (ItemCode VARCHAR(10), IsubCode VARCHAR(10), AdjDate DATE,
+  AdjTime DECIMAL(6,2), BusDate DATE, PRIMARY KEY (ItemCode, IsubCode, AdjDate, AdjTime));
+INSERT INTO tblInvAdjustments VALUES
+  ('I1', 'A', CURDATE() - INTERVAL 4 DAY, 930.00, CURDATE() - INTERVAL 4 DAY),
+  ('I1', 'A', CURDATE(), 1015.50, CURDATE()),
+  ('I2', 'B', CURDATE() - INTERVAL 1 DAY, 1200.00, CURDATE() - INTERVAL 1 DAY);
