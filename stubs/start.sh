@@ -42,8 +42,7 @@ dotnet "$run/api-bin/RetailAssistantApi.dll" --contentRoot "$here/RetailAssistan
 echo $! >"$run/api.pid"
 
 for _ in $(seq 60); do
-  if (exec 3<>/dev/tcp/127.0.0.1/13307) 2>/dev/null &&
-     [ "$(curl -s -o /dev/null -w '%{http_code}' http://127.0.0.1:5180/api/auth/store-config)" = 401 ]; then
+  if (exec 3<>/dev/tcp/127.0.0.1/13307 && exec 4<>/dev/tcp/127.0.0.1/5180) 2>/dev/null; then
     echo "Stand-ins running: DRS database through the proxy on 127.0.0.1:13307, API on http://127.0.0.1:5180 (batches: stubs/.run/api.log)."
     exit 0
   fi
