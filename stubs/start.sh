@@ -37,8 +37,7 @@ mariadb --socket="$run/mariadb.sock" -uroot <"$here/DrsDatabase/drs.sql"
 
 dotnet "$run/proxy/DialectProxy.dll" 13307 13306 >"$run/proxy.log" 2>&1 &
 echo $! >"$run/proxy.pid"
-dotnet "$run/api-bin/RetailAssistantApi.dll" --contentRoot "$here/RetailAssistantApi" --DataFolder "$run/api" \
-  >"$run/api.log" 2>&1 &
+dotnet "$run/api-bin/RetailAssistantApi.dll" --contentRoot "$here/RetailAssistantApi" >"$run/api.log" 2>&1 &
 echo $! >"$run/api.pid"
 
 for _ in $(seq 60); do
