@@ -331,13 +331,16 @@ FROM tblCustomers
         string sql;
         string primaryBranch;
         // Branch E is for tables with no usable modified column. Progress then depends solely on
-        // the natural-key check in IsAfterWatermark.
+        // the natural key: with a key cursor and a single primary key, the query starts after the
+        // cursor, and IsAfterWatermark checks every row.
+        var useKeyCursor = primaryKeyColumn is not null && !string.IsNullOrWhiteSpace(watermark.LastNaturalKey);
         if (!useModifiedWatermark)
         {
+            var keyCursorClause = useKeyCursor ? $"WHERE {primaryKeyColumn} > ?\n" : string.Empty;
             sql = $"""
 SELECT TOP {safeMaxRows} *
 FROM {tableName}
-ORDER BY {orderByClause};
+{keyCursorClause}ORDER BY {orderByClause};
 """;
             primaryBranch = "E(no-modified-column)";
         }
@@ -422,8 +425,11 @@ ORDER BY {primaryKeyColumn};
         else
         {
             // This branch is reached only when the table has no single primary key, the null phase
-            // is not complete, and no dated watermark exists.
-            var topClause = watermark.LastModifiedUtc.HasValue ? string.Empty : $"TOP {safeMaxRows} ";
+            // is not complete, and no dated watermark exists. Past a key cursor there is no TOP: the
+            // read loop skips the rows already sent and stops at safeMaxRows instead.
+            var topClause = watermark.LastModifiedUtc.HasValue || !string.IsNullOrWhiteSpace(watermark.LastNaturalKey)
+                ? string.Empty
+                : $"TOP {safeMaxRows} ";
             // The parameters are bound to DBNull, so '? IS NULL' is true and every row comes back
             // in modified order. IsAfterWatermark then keeps only the null-modified rows past the
             // key cursor.
@@ -450,7 +456,7 @@ ORDER BY {modifiedColumn}, {orderByClause};
 
         // The parameter setup below must mirror the branch chosen above. The placeholder count and
         // order differ per branch: one for C, three plus an optional cutoff for A, zero or one for
-        // B, and three for D.
+        // B, three for D, and zero or one for E.
         if (!string.IsNullOrWhiteSpace(modifiedColumn))
         {
             if (usePhase1 && primaryKeyColumn is not null)
@@ -490,6 +496,10 @@ ORDER BY {modifiedColumn}, {orderByClause};
                 command.Parameters.Add(new OdbcParameter("@p1", ts));
                 command.Parameters.Add(new OdbcParameter("@p2", ts));
             }
+        }
+        else if (useKeyCursor)
+        {
+            command.Parameters.Add(new OdbcParameter("@p0", watermark.LastNaturalKey));
         }
 
         LocalDiagnosticLogger.Write(
@@ -1572,9 +1582,8 @@ WHERE ({string.Join(" OR ", conditions)})
                 return true;
             }
 
-            // This is an ordinal string comparison, so "10" sorts before "9". Numeric keys are
-            // compared as text here, not as numbers.
-            if (string.CompareOrdinal(record.NaturalKey, lastKey) > 0)
+            // Keys compare as CompareNaturalKeys orders them, so "10" sorts after "9".
+            if (CompareNaturalKeys(record.Table, record.NaturalKey, lastKey) > 0)
             {
                 return true;
             }
@@ -1605,7 +1614,7 @@ WHERE ({string.Join(" OR ", conditions)})
                     return true;
                 }
 
-                if (string.CompareOrdinal(record.NaturalKey, watermark.LastNaturalKey) > 0)
+                if (CompareNaturalKeys(record.Table, record.NaturalKey, watermark.LastNaturalKey) > 0)
                 {
                     return true;
                 }
@@ -1646,7 +1655,7 @@ WHERE ({string.Join(" OR ", conditions)})
             : watermark.LastNaturalKey;
 
         // An empty watermark key makes any non-empty natural key pass the tie-break.
-        if (string.CompareOrdinal(record.NaturalKey, watermarkKey) > 0)
+        if (CompareNaturalKeys(record.Table, record.NaturalKey, watermarkKey) > 0)
         {
             return true;
         }

@@ -264,9 +264,9 @@ public sealed class PendingDrsPublishOrchestrator
                         // The recent-window pass only republishes rows inside the window and never
                         // moves the watermark; the historical sweep below owns cursor advancement,
                         // so passing true here would let a recent row jump the cursor past older
-                        // unsent rows.
-                        var (sent, continueProcessing) = await ProcessBatchGroupsAsync(table, batch, regWatermark, advanceWatermark: false, cancellationToken);
-                        totalSent += sent;
+                        // unsent rows. Republished rows are not counted as new, so a pass that only
+                        // republishes reads as idle and ends an import.
+                        var (_, continueProcessing) = await ProcessBatchGroupsAsync(table, batch, regWatermark, advanceWatermark: false, cancellationToken);
                         if (!continueProcessing)
                         {
                             return -1;
@@ -279,8 +279,7 @@ public sealed class PendingDrsPublishOrchestrator
                     if (batch.Records.Count > 0)
                     {
                         var watermark = state.GetOrAdd(table.ToString());
-                        var (sent, continueProcessing) = await ProcessBatchGroupsAsync(table, batch, watermark, advanceWatermark: false, cancellationToken);
-                        totalSent += sent;
+                        var (_, continueProcessing) = await ProcessBatchGroupsAsync(table, batch, watermark, advanceWatermark: false, cancellationToken);
                         if (!continueProcessing)
                         {
                             return -1;
@@ -862,14 +861,14 @@ public sealed class PendingDrsPublishOrchestrator
 
         if (advanceWatermark && batch.Records.Count > 0)
         {
-            // The cursor is the greatest (ModifiedUtc, NaturalKey) pair in the batch, ordered
-            // ordinally, not the last row as read. Rows with no ModifiedUtc sort first as
-            // DateTime.MinValue, so they only become the cursor when the whole batch lacks
-            // timestamps.
+            // The cursor is the greatest (ModifiedUtc, NaturalKey) pair in the batch, keys ordered
+            // as CompareNaturalKeys orders them, not the last row as read. Rows with no ModifiedUtc
+            // sort first as DateTime.MinValue, so they only become the cursor when the whole batch
+            // lacks timestamps.
             var last = batch
                 .Records
                 .OrderBy(r => r.ModifiedUtc ?? DateTime.MinValue)
-                .ThenBy(r => r.NaturalKey, StringComparer.Ordinal)
+                .ThenBy(r => r.NaturalKey, Comparer<string>.Create((left, right) => OdbcPendingDrsSourceReader.CompareNaturalKeys(table, left, right)))
                 .Last();
             watermark.LastNaturalKey = last.NaturalKey;
             // A row with no ModifiedUtc moves only the natural key and leaves the timestamp where

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using RetailAssistant.ViewModels.Api;
 
 namespace DesktopClient.PendingDrs;
@@ -72,6 +73,8 @@ public sealed class PendingSyncState
     /// <summary>Current <see cref="PendingTableWatermark.SchemaVersion"/> for the Customers Rover+null-phase checkpoint design.</summary>
     public const int CustomerCheckpointSchemaVersion = 3;
 
+    // Populated in place on load, so a reloaded state keeps the case-insensitive comparer.
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, PendingTableWatermark> Watermarks { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 

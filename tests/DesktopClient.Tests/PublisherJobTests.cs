@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using DesktopClient.FileSync;
 using DesktopClient.PendingDrs;
 using static DesktopClient.Tests.StandIns;
@@ -23,6 +25,27 @@ public class PublisherJobTests
         await ImportAsync(settings);
 
         Assert.All(Batches(settings.StoreNumber).Skip(firstImport.Count), batch => Assert.Equal("Customers", TableOf(batch)));
+    }
+
+    [Fact]
+    public async Task ImportOfOneRowPerBatchReachesEveryRowOfEachSweepPhase()
+    {
+        var settings = Settings("paging");
+        settings.PendingSyncBatchSize = 1;
+        settings.PendingSyncTableOrderOverride = ["TOpenDetails", "SecUsers", "Categories"];
+
+        await ImportAsync(settings);
+
+        List<string> Keys(string table, params string[] columns) =>
+            Rows(Batches(settings.StoreNumber).Where(batch => TableOf(batch) == table))
+                .Select(row => string.Join("|", columns.Select(column => row[column]!.ToString())))
+                .Order(StringComparer.Ordinal)
+                .ToList();
+        // Null-dated rows of a composite key, rows 9 and 10 at one modified time, and a table
+        // without a modified column.
+        Assert.Equal(["1|1", "1|2", "3|1", "4|1", "4|2"], Keys("TOpenDetails", "transID", "lineSequence"));
+        Assert.Equal(["1", "10", "2", "3", "9"], Keys("SecUsers", "userID"));
+        Assert.Equal(["C1", "C2", "C3"], Keys("Categories", "catCode"));
     }
 
     [Fact]
@@ -53,13 +76,21 @@ public class PublisherJobTests
         var noToken = Settings("no-token", storeNumber: "1003");
         noToken.ApiBearerToken = null;
         var unknownStore = Settings("unknown-store");
+        // A server that takes the request and never answers runs into the HTTP timeout.
+        var silentServer = new TcpListener(IPAddress.Loopback, 0);
+        silentServer.Start();
+        var timedOut = Settings("timed-out", storeNumber: "1003");
+        timedOut.BaseUrl = $"http://127.0.0.1:{((IPEndPoint)silentServer.LocalEndpoint).Port}/";
 
         await Program.ApplyStoreConfigAsync(noToken, CancellationToken.None);
         await Program.ApplyStoreConfigAsync(unknownStore, CancellationToken.None);
+        await Program.ApplyStoreConfigAsync(timedOut, CancellationToken.None);
+        silentServer.Stop();
 
         Assert.True(noToken.EnablePendingDrsPublisher);
         Assert.True(unknownStore.EnablePendingDrsPublisher);
         Assert.Equal(500, unknownStore.PendingSyncBatchSize);
+        Assert.True(timedOut.EnablePendingDrsPublisher);
     }
 
     [Fact]
@@ -135,5 +166,6 @@ public class PublisherJobTests
         var recentPass = Batches(settings.StoreNumber).Take(2)
             .Select(batch => string.Join(",", Rows([batch]).Select(row => (int)row["transID"]!)));
         Assert.Equal(["5,4", "3"], recentPass);
+        Assert.StartsWith("Import complete:", (await ImportAsync(settings))[^1]);
     }
 }
