@@ -1,6 +1,6 @@
 namespace DesktopClient.FileSync;
 
-/// <summary>Splits a list of file paths into fixed-size batches (UPLOAD-04).</summary>
+/// <summary>Splits a list of file paths into fixed-size batches.</summary>
 public static class BatchPartitioner
 {
     /// <summary>Partitions <paramref name="source"/> into sequential lists of at most
