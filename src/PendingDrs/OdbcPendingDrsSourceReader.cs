@@ -509,7 +509,7 @@ ORDER BY {modifiedColumn}, {orderByClause};
         await using var reader = await command.ExecuteReaderAsync(CommandBehavior.SequentialAccess, cancellationToken);
 
         // Branch C rows are accepted as read: the PK predicate in SQL already paginates them.
-        var branchCExhaustedCheck = primaryBranch.StartsWith("C(", StringComparison.Ordinal);
+        var isBranchC = primaryBranch.StartsWith("C(", StringComparison.Ordinal);
 
         var rowsRead = 0;
         var rowsAccepted = 0;
@@ -529,7 +529,7 @@ ORDER BY {modifiedColumn}, {orderByClause};
 
             // Per-row watermark filter for every branch except C. Phase 1 uses the PK
             // predicate in SQL and skips this filter.
-            var dateFilterPass = branchCExhaustedCheck || IsAfterWatermark(record, watermark, useModifiedWatermark, out rejectReason);
+            var dateFilterPass = isBranchC || IsAfterWatermark(record, watermark, useModifiedWatermark, out rejectReason);
 
             if (!dateFilterPass)
             {
