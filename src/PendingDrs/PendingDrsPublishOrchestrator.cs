@@ -748,15 +748,15 @@ public sealed class PendingDrsPublishOrchestrator
                 // On the first cycle after a table gains several modified-column candidates, only
                 // the first candidate takes over the old single-column watermark. The other
                 // candidates start empty, which means they sweep from the beginning.
-                if (state.Watermarks.TryGetValue(baseKey, out var firstAttemptLegacy)
+                if (state.Watermarks.TryGetValue(baseKey, out var legacyWatermark)
                     && string.Equals(colName, candidates[0], StringComparison.OrdinalIgnoreCase))
                 {
-                    initial.LastModifiedUtc = firstAttemptLegacy.LastModifiedUtc;
-                    initial.LastNaturalKey = firstAttemptLegacy.LastNaturalKey;
-                    initial.NullPhaseComplete = firstAttemptLegacy.NullPhaseComplete;
-                    initial.NullPhaseColumn = firstAttemptLegacy.NullPhaseColumn;
-                    initial.RoverLastNaturalKey = firstAttemptLegacy.RoverLastNaturalKey;
-                    initial.RoverComplete = firstAttemptLegacy.RoverComplete;
+                    initial.LastModifiedUtc = legacyWatermark.LastModifiedUtc;
+                    initial.LastNaturalKey = legacyWatermark.LastNaturalKey;
+                    initial.NullPhaseComplete = legacyWatermark.NullPhaseComplete;
+                    initial.NullPhaseColumn = legacyWatermark.NullPhaseColumn;
+                    initial.RoverLastNaturalKey = legacyWatermark.RoverLastNaturalKey;
+                    initial.RoverComplete = legacyWatermark.RoverComplete;
                 }
                 state.Watermarks[watermarkKey] = initial;
             }
