@@ -327,8 +327,7 @@ public sealed class PendingDrsPublishOrchestrator
 
         // The rover runs only after the regular sweeps, and only outside store hours, so a
         // backfill never competes with live trading data.
-        var outsideHours = settings.PendingSyncRoverEnabled && IsOutsideStoreHours(settings);
-        if (settings.PendingSyncRoverEnabled && outsideHours)
+        if (settings.PendingSyncRoverEnabled && IsOutsideStoreHours(settings))
         {
             var roverSent = await RunRoverPassAsync(state, effectiveOrder, cancellationToken);
             if (roverSent < 0)
